@@ -39,11 +39,7 @@ public sealed class CheckAndStartAsyncTests : TemporaryWorkingDirectory
         free.Stop();
         serving = RunStandIn("serve", port.ToString());
         patchBase = new Uri($"https://localhost:{port}/stable/v2/qa-selfupdate/");
-        for (int attempt = 0; !Listening(port); attempt++)
-        {
-            Assert.True(attempt < 100, "El servidor de actualizaciones no arrancó.");
-            Thread.Sleep(100);
-        }
+        WaitFor(() => Listening(port), "El servidor de actualizaciones no arrancó.");
     }
 
     private string Channel => Path.Combine(server, "www", "stable", "v2", "qa-selfupdate");
@@ -63,11 +59,8 @@ public sealed class CheckAndStartAsyncTests : TemporaryWorkingDirectory
         File.Delete(Served);
         Assert.True(await Check(patchBase));
 
-        for (int attempt = 0; !File.Exists(staged + ".args") || File.ReadAllLines(staged + ".args").Length < 4; attempt++)
-        {
-            Assert.True(attempt < 100, "El ayudante no recibió sus argumentos.");
-            Thread.Sleep(100);
-        }
+        WaitFor(() => File.Exists(staged + ".args") && File.ReadAllLines(staged + ".args").Length >= 4,
+            "El ayudante no recibió sus argumentos.");
         Assert.Equal(["--pk-apply-self-update", Environment.ProcessId.ToString(), sha256, "0.7.0"],
             File.ReadAllLines(staged + ".args"));
     }
@@ -141,12 +134,21 @@ public sealed class CheckAndStartAsyncTests : TemporaryWorkingDirectory
 
     private Process RunStandIn(params string[] args)
     {
-        string stubs = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(stubs, "stubs", "update-server.sh"))) stubs = Path.GetDirectoryName(stubs)!;
-        ProcessStartInfo start = new("bash") { WorkingDirectory = server };
-        start.ArgumentList.Add(Path.Combine(stubs, "stubs", "update-server.sh"));
-        foreach (string arg in args) start.ArgumentList.Add(arg);
-        return Process.Start(start)!;
+        string root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "stubs", "update-server.sh"))) root = Path.GetDirectoryName(root)!;
+        return Process.Start(new ProcessStartInfo("bash", [Path.Combine(root, "stubs", "update-server.sh"), .. args])
+        {
+            WorkingDirectory = server
+        })!;
+    }
+
+    private static void WaitFor(Func<bool> condition, string failure)
+    {
+        for (int attempt = 0; !condition(); attempt++)
+        {
+            Assert.True(attempt < 100, failure);
+            Thread.Sleep(100);
+        }
     }
 
     private static bool Listening(int port)
