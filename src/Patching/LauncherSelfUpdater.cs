@@ -188,10 +188,10 @@ internal static class LauncherSelfUpdater
 
             string currentExe = Path.GetFullPath(Environment.ProcessPath
                 ?? throw new IOException("No se localiza el ejecutable de actualización."));
-            string uDir = Path.GetFullPath(UpdateDirectory);
+            string updateDirectory = Path.GetFullPath(UpdateDirectory);
             // The helper only runs from a staged name inside the update directory, matching what
             // CheckAndStartAsync produces.
-            if (!string.Equals(Path.GetDirectoryName(currentExe), uDir, StringComparison.OrdinalIgnoreCase) ||
+            if (!string.Equals(Path.GetDirectoryName(currentExe), updateDirectory, StringComparison.OrdinalIgnoreCase) ||
                 !Path.GetFileName(currentExe).StartsWith("QuaneTia-", StringComparison.OrdinalIgnoreCase) ||
                 !currentExe.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
             {
@@ -226,7 +226,7 @@ internal static class LauncherSelfUpdater
             string directory = Path.GetDirectoryName(exe)!;
             Directory.CreateDirectory(directory);
             string staged = exe + ".pknew-" + Guid.NewGuid().ToString("N");
-            string backup = Path.Combine(uDir, "launcher-before-update.bak");
+            string backup = Path.Combine(updateDirectory, "launcher-before-update.bak");
 
             try
             {
