@@ -209,8 +209,8 @@ internal static class LauncherSelfUpdater
                 }
             }
             // The file's product version must equal the version the manifest promised.
-            if (!Version.TryParse(FileVersionInfo.GetVersionInfo(currentExe).ProductVersion, out Version? assemblyVersion)
-                || assemblyVersion != newVersion)
+            if (!Version.TryParse(FileVersionInfo.GetVersionInfo(currentExe).ProductVersion, out Version? productVersion)
+                || productVersion != newVersion)
             {
                 throw new InvalidDataException("La versión descargada es incorrecta.");
             }
